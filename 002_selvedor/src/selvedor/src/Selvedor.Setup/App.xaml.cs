@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Selvedor.Setup
+{
+    public partial class App : Application
+    {
+    }
+}
