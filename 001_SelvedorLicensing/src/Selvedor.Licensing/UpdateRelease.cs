@@ -3,7 +3,14 @@ using System.Runtime.InteropServices;
 namespace Selvedor.Licensing;
 
 /// <summary>A file the updater may download: an address, the SHA-256 of its bytes and its size.</summary>
-public sealed record FeedFile(string Url, string Sha256, long Size);
+public sealed record FeedFile(string Url, string Sha256, long Size)
+{
+    /// <summary>The name the file is saved under: the last segment of the path of <see cref="Url"/>.</summary>
+    public string FileName() => Path.GetFileName(new Uri(Url).LocalPath);
+
+    /// <summary>Where the download gathers until it is whole, in <paramref name="folder"/>, which is created if missing.</summary>
+    public string PartialPath(string folder) => Path.Combine(Directory.CreateDirectory(folder).FullName, FileName() + ".part");
+}
 
 /// <summary>
 /// One release as the update feed describes it.
