@@ -4,7 +4,7 @@ using Selvedor.Licensing;
 
 namespace Selvedor.Tests;
 
-public class DownloadTests
+public class DownloadTests : Fresh
 {
     private static readonly byte[] Bytes = RandomNumberGenerator.GetBytes(200_000);
 

@@ -1,9 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 
-// The tests set process-wide variables (SELVEDOR_SUPPORT_DIR and the others), so they run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Selvedor.Tests;
 
 /// <summary>A web server of the test's own on loopback; <see cref="Requests"/> keeps what it was asked.</summary>
