@@ -35,7 +35,4 @@ switch (args)
         Console.WriteLine("Covered by the licence: " + UpdateFeed.LicenceCovers(release));
         Console.WriteLine("Downloaded: " + await UpdateFeed.DownloadAsync(release.AppForThisPC, folder));
         break;
-    case [_, ..]:
-        Console.WriteLine("Use: LicensingExample [activate KEY | deactivate | update FOLDER]");
-        break;
 }

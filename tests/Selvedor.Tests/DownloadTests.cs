@@ -16,22 +16,19 @@ public class DownloadTests : Fresh
         context.Response.OutputStream.Write(Bytes, from, Bytes.Length - from);
     };
 
-    private static string NewFolder() => Path.Combine(Path.GetTempPath(), "selvedor-" + Guid.NewGuid(), "downloads");
-
     [Fact]
     public async Task DownloadsIntoANewFolderAndResumesAPart()
     {
         using var server = new Loopback(Serve);
         var file = new FeedFile(server.Url + "windows/Selvedor-1.2.0.zip", Convert.ToHexStringLower(SHA256.HashData(Bytes)), Bytes.Length);
 
-        var folder = NewFolder();
+        var folder = Path.Combine(SupportDir, "downloads");
         var path = await UpdateFeed.DownloadAsync(file, folder);
         Assert.Equal(Path.Combine(folder, "Selvedor-1.2.0.zip"), path);
         Assert.Equal(Bytes, File.ReadAllBytes(path));
         Assert.Equal(new[] { path }, Directory.GetFiles(folder));
 
-        folder = NewFolder();
-        Directory.CreateDirectory(folder);
+        folder = Directory.CreateDirectory(Path.Combine(SupportDir, "resumed")).FullName;
         File.WriteAllBytes(Path.Combine(folder, "Selvedor-1.2.0.zip.part"), Bytes[..50_000]);
         path = await UpdateFeed.DownloadAsync(file, folder);
         Assert.Equal("bytes=50000-", server.Requests[^1].Headers["Range"]);
@@ -44,7 +41,7 @@ public class DownloadTests : Fresh
     {
         using var server = new Loopback(Serve);
         var file = new FeedFile(server.Url + "Selvedor.zip", new string('0', 64), Bytes.Length);
-        var folder = NewFolder();
+        var folder = Path.Combine(SupportDir, "downloads");
 
         await Assert.ThrowsAsync<InvalidDataException>(() => UpdateFeed.DownloadAsync(file, folder));
         Assert.Empty(Directory.GetFiles(folder));

@@ -10,11 +10,10 @@ public class InstallerTests : Fresh
     [Fact]
     public void AnUpdateReplacesAndAddsFilesAndTheZipIsRemoved()
     {
-        var root = Directory.CreateTempSubdirectory("selvedor-").FullName;
-        var dir = Directory.CreateDirectory(Path.Combine(root, "Selvedor")).FullName;
+        var dir = Directory.CreateDirectory(Path.Combine(SupportDir, "Selvedor")).FullName;
         File.WriteAllText(Path.Combine(dir, "Selvedor.exe"), "old");
         File.WriteAllText(Path.Combine(dir, "settings.txt"), "kept");
-        var zip = Path.Combine(root, "update.zip");
+        var zip = Path.Combine(SupportDir, "update.zip");
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             foreach (var name in new[] { "Selvedor.exe", "Models/new.onnx", "../x" })
                 using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
@@ -26,14 +25,13 @@ public class InstallerTests : Fresh
         Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "Models", "new.onnx")));
         Assert.Equal("kept", File.ReadAllText(Path.Combine(dir, "settings.txt")));
         Assert.False(File.Exists(zip));
-        Assert.False(File.Exists(Path.Combine(root, "x")));
+        Assert.False(File.Exists(Path.Combine(SupportDir, "x")));
     }
 
     [Fact]
     public void AnUpdateNeedsSelvedorInTheFolder()
     {
-        var dir = Directory.CreateTempSubdirectory("selvedor-").FullName;
-        var error = Assert.Throws<InvalidOperationException>(() => Installer.ApplyApp(Path.Combine(dir, "update.zip"), dir, Quiet));
+        var error = Assert.Throws<InvalidOperationException>(() => Installer.ApplyApp(Path.Combine(SupportDir, "update.zip"), SupportDir, Quiet));
         Assert.Equal("Selvedor is not installed in that folder.", error.Message);
     }
 }
