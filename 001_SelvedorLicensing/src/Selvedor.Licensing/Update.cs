@@ -29,8 +29,13 @@ public static class UpdateFeed {
 
     public static Action<string>? Log { get; set; }
 
+    // Only a Debug build, for tests and local runs, takes another key from the environment:
+    // a release build trusts the vendor's update key alone.
     private static string Key =>
-        Environment.GetEnvironmentVariable("SELVEDOR_UPDATE_PUBLIC_KEY") is { Length: > 0 } v ? v : PublicKey;
+#if DEBUG
+        Environment.GetEnvironmentVariable("SELVEDOR_UPDATE_PUBLIC_KEY") is { Length: > 0 } v ? v :
+#endif
+        PublicKey;
 
     // Fetch and verify the manifest. Null when it cannot be trusted.
     //
