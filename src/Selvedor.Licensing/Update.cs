@@ -66,10 +66,10 @@ public static class UpdateFeed {
             var root = feed.RootElement;
             if (root.GetProperty("product").GetString() != "selvedor-windows") return null;
 
-            FeedFile File(string name) => At(root.GetProperty(name));
+            FeedFile File(string name) => ParseFile(root.GetProperty(name));
             Dictionary<string, FeedFile>? apps = null;
-            if (root.TryGetProperty("apps", out var an) && an.ValueKind == JsonValueKind.Object)
-                apps = an.EnumerateObject().ToDictionary(p => p.Name, p => At(p.Value));
+            if (root.TryGetProperty("apps", out var appsElement) && appsElement.ValueKind == JsonValueKind.Object)
+                apps = appsElement.EnumerateObject().ToDictionary(p => p.Name, p => ParseFile(p.Value));
             return new UpdateRelease(
                 root.GetProperty("version").GetString()!,
                 LicenseService.Day(root.GetProperty("released").GetString()!) ?? throw new FormatException("released"),
@@ -163,7 +163,7 @@ public static class UpdateFeed {
     }
 
     // Kept next to the parser so the two cannot disagree about a field's shape.
-    internal static FeedFile At(JsonElement f) => new(
+    internal static FeedFile ParseFile(JsonElement f) => new(
         f.GetProperty("url").GetString()!,
         f.GetProperty("sha256").GetString()!.ToLowerInvariant(),
         f.GetProperty("size").GetInt64());
