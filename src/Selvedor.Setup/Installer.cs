@@ -122,7 +122,7 @@ internal static class Installer
         if (pid <= 0) return;
         try
         {
-            using System.Diagnostics.Process p = System.Diagnostics.Process.GetProcessById(pid);
+            using Process p = Process.GetProcessById(pid);
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
             try { await p.WaitForExitAsync(timeout.Token); }
             catch (OperationCanceledException) { p.Kill(); await p.WaitForExitAsync(); }
@@ -135,7 +135,7 @@ internal static class Installer
     {
         string exe = Path.Combine(installDir, ProductName + ".exe");
         return File.Exists(exe)
-            ? System.Diagnostics.FileVersionInfo.GetVersionInfo(exe).ProductVersion?.Split('+')[0]
+            ? FileVersionInfo.GetVersionInfo(exe).ProductVersion?.Split('+')[0]
             : null;
     }
 
