@@ -12,7 +12,7 @@ public class DownloadTests : Fresh
     private static readonly Action<HttpListenerContext> Serve = context =>
     {
         var from = context.Request.Headers["Range"] is { } range ? int.Parse(range[6..^1]) : 0;
-        if (from > 0) context.Response.StatusCode = 206;
+        if (from > 0) context.Response.StatusCode = (int)HttpStatusCode.PartialContent;
         context.Response.OutputStream.Write(Bytes, from, Bytes.Length - from);
     };
 
